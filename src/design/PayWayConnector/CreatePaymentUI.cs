@@ -275,7 +275,7 @@ using PayWayConnector.App_Code;
 									throw new ApplicationException("No parameters provided. Check action properties in Design.");
 								}
 
-								if (!line.Contains(",") || line.Split(',').Length - 1 > 2)
+								if (!line.Contains(",") || line.Split(',').Length - 1 != 2)
 								{
 									throw new ApplicationException("Parameter malformed for Product Line Item (name, quantity, price). Check action properties in Design.");
 								}
