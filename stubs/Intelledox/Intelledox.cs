@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Web.UI.WebControls;
 using Intelledox.Model;
 using Intelledox.QAWizard;
@@ -167,12 +168,9 @@ namespace Intelledox.Controller
 
 		public static ConnectorSettingsElementTypeCollection GetConnectorSettingsElementTypes(Guid businessUnitGuid, Guid settingsTypeId)
 		{
-			var elementTypes = new List<ConnectorSettingsElementType>(_elementTypes.Values);
-			elementTypes.Sort((a, b) => a.SortOrder.CompareTo(b.SortOrder));
 			var collection = new ConnectorSettingsElementTypeCollection();
-			foreach (var registered in elementTypes)
+			foreach (var registered in _elementTypes.Values.Where(e => e.SettingsTypeId == settingsTypeId).OrderBy(e => e.SortOrder))
 			{
-				if (registered.SettingsTypeId != settingsTypeId) continue;
 				string value;
 				if (!_values.TryGetValue(Tuple.Create(businessUnitGuid, registered.Id), out value)) value = registered.DefaultValue;
 				collection.Add(new ConnectorSettingsElementType { Id = registered.Id, SettingsTypeId = settingsTypeId, Name = registered.Name, Encrypted = registered.Encrypted, SortOrder = registered.SortOrder, DefaultValue = registered.DefaultValue, ElementValue = value });

@@ -23,12 +23,11 @@ namespace PayWayConnector.Tests
 		public static readonly string PayWayBaseUrl = ConfigurationManager.AppSettings["PayWayBaseUrl"];
 		public static readonly string[] MerchantSettings = { "Username=merchant", "Password=secret", "Biller Code=123456",
 			"Merchant Id=TEST", "PayWay Base Url=" + PayWayBaseUrl, "PayWay Payment Url=http://127.0.0.1/PaymentComplete.aspx" };
-		public static readonly TdsServer Database;
 		public static readonly PayWayServer PayWay;
 
 		static Host()
 		{
-			Database = new TdsServer(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
+			new TdsServer(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
 			PayWay = new PayWayServer(PayWayBaseUrl, "merchant", "secret", "123456");
 		}
 
