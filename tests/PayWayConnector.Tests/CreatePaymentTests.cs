@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Linq;
 using Xunit;
 
@@ -11,7 +12,8 @@ namespace PayWayConnector.Tests
 		public void CustomUIRedirectsToPayWayWithTheTokenIssuedForTheLineItems()
 		{
 			var createPayment = Host.Create("CreatePaymentUI");
-			var properties = Host.Properties(createPayment, Host.BusinessUnit(Host.MerchantSettings), LineItems, "Payment Reference=INV-1001");
+			var properties = Host.Properties(createPayment, Host.BusinessUnit(Host.MerchantSettings), LineItems, "Payment Reference=INV-1001",
+				"Customer Name=Smith & Sons", "Customer Address=Unit 5+6, 100% Main St");
 
 			var html = Host.Render(createPayment.CustomUI(properties));
 
@@ -21,6 +23,8 @@ namespace PayWayConnector.Tests
 			Assert.Equal("2,10.00", payWayRequest["Widget"]);
 			Assert.Equal("1,5.50", payWayRequest["Gadget"]);
 			Assert.Equal("INV-1001", payWayRequest["payment_reference"]);
+			Assert.Equal("Smith & Sons", payWayRequest["Name"]);
+			Assert.Equal("Unit 5+6, 100% Main St", payWayRequest["Address"]);
 		}
 
 		[Fact]
@@ -52,6 +56,27 @@ namespace PayWayConnector.Tests
 			Assert.Equal(tokens, Host.PayWay.Tokens.Count);
 			Assert.Equal("PayWay Process Payment Error", properties.Messages.Single().Key);
 			Assert.StartsWith(message, properties.Messages.Single().Value);
+		}
+
+		[Fact]
+		public void CustomUIDoesNotRedirectWhenThePaymentCannotBeStored()
+		{
+			var createPayment = Host.Create("CreatePaymentUI");
+			var properties = Host.Properties(createPayment, Host.BusinessUnit(Host.MerchantSettings), LineItems);
+			var database = ConfigurationManager.ConnectionStrings["ConnectionString"];
+			string connectionString = database.ConnectionString;
+			database.ConnectionString = "Data Source=127.0.0.1,1;Connect Timeout=1";
+			try
+			{
+				var html = Host.Render(createPayment.CustomUI(properties));
+
+				Assert.Contains("window.location=\"\"", html);
+				Assert.Equal("PayWay Process Payment Error", properties.Messages.Single().Key);
+			}
+			finally
+			{
+				database.ConnectionString = connectionString;
+			}
 		}
 
 		[Fact]

@@ -21,14 +21,14 @@ namespace PayWayConnector.Tests
 	internal static class Host
 	{
 		public static readonly string PayWayBaseUrl = ConfigurationManager.AppSettings["PayWayBaseUrl"];
-		public static readonly string[] MerchantSettings = { "Username=merchant", "Password=secret", "Biller Code=123456",
+		public static readonly string[] MerchantSettings = { "Username=merchant", "Password=p+ss&w%rd", "Biller Code=123456",
 			"Merchant Id=TEST", "PayWay Base Url=" + PayWayBaseUrl, "PayWay Payment Url=http://127.0.0.1/PaymentComplete.aspx" };
 		public static readonly PayWayServer PayWay;
 
 		static Host()
 		{
 			new TdsServer(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
-			PayWay = new PayWayServer(PayWayBaseUrl, "merchant", "secret", "123456");
+			PayWay = new PayWayServer(PayWayBaseUrl, "merchant", "p+ss&w%rd", "123456");
 		}
 
 		// Creates an action provider of the connector assembly, as the host loads a plug-in

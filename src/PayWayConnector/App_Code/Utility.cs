@@ -20,15 +20,15 @@ namespace PayWayConnector.App_Code
             var sb = new StringBuilder();
 
             sb.Append("username=");
-            sb.Append(username);
+            sb.Append(HttpUtility.UrlEncode(username));
             sb.Append("&password=");
-            sb.Append(password);
+            sb.Append(HttpUtility.UrlEncode(password));
             sb.Append("&biller_code=");
-            sb.Append(billerCode);
+            sb.Append(HttpUtility.UrlEncode(billerCode));
             sb.Append("&merchant_id=");
-            sb.Append(merchantId);
+            sb.Append(HttpUtility.UrlEncode(merchantId));
             sb.Append("&paypal_email=");
-            sb.Append(paypalEmail);
+            sb.Append(HttpUtility.UrlEncode(paypalEmail));
 
             if (!string.IsNullOrEmpty(createPaymentRequest.Customer.Address))
             {
@@ -82,37 +82,37 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.RequiredFields))
             {
                 sb.Append("&required_fields=");
-                sb.Append(createPaymentRequest.RequiredFields);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.RequiredFields));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.SuppressFields))
             {
                 sb.Append("&suppress_field_names=");
-                sb.Append(createPaymentRequest.SuppressFields);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.SuppressFields));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.ReceiptAddress))
             {
                 sb.Append("&receipt_address=");
-                sb.Append(createPaymentRequest.Payment.ReceiptAddress);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.ReceiptAddress));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.SurchargeRates))
             {
                 sb.Append("&surcharge_rates=");
-                sb.Append(createPaymentRequest.Payment.SurchargeRates);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.SurchargeRates));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReference))
             {
                 sb.Append("&payment_reference=");
-                sb.Append(createPaymentRequest.Payment.PaymentReference);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentReference));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReferenceText))
             {
                 sb.Append("&payment_reference_text=");
-                sb.Append(createPaymentRequest.Payment.PaymentReferenceText);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentReferenceText));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReferenceTextHelp))
             {
                 sb.Append("&payment_reference_text_help=");
-                sb.Append(createPaymentRequest.Payment.PaymentReferenceTextHelp);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentReferenceTextHelp));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReferenceMinimumLength.ToString()) &&
                 createPaymentRequest.Payment.PaymentReferenceMinimumLength != 0)
@@ -129,7 +129,7 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReferenceCheckDigitAlgorithm))
             {
                 sb.Append("&payment_reference_check_digit_algorithm=");
-                sb.Append(createPaymentRequest.Payment.PaymentReferenceCheckDigitAlgorithm);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentReferenceCheckDigitAlgorithm));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentReferenceChange.ToString()))
             {
@@ -150,12 +150,12 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentAmountText))
             {
                 sb.Append("&payment_amount_text=");
-                sb.Append(createPaymentRequest.Payment.PaymentAmountText);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentAmountText));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentAmountTextHelp))
             {
                 sb.Append("&payment_amount_text_help=");
-                sb.Append(createPaymentRequest.Payment.PaymentAmountTextHelp);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentAmountTextHelp));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentAmountMinimum.ToString()) &&
                 createPaymentRequest.Payment.PaymentAmountMinimum != 0)
@@ -188,7 +188,7 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.GSTExemptField))
             {
                 sb.Append("&gst_exempt_fields=");
-                sb.Append(createPaymentRequest.Payment.GSTExemptField);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.GSTExemptField));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.DisplayZeroQuantity.ToString()))
             {
@@ -199,12 +199,12 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.ReturnLinkUrl))
             {
                 sb.Append("&return_link_url=");
-                sb.Append(createPaymentRequest.ReturnLinkUrl);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.ReturnLinkUrl));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.ReturnLinkText))
             {
                 sb.Append("&return_link_text=");
-                sb.Append(createPaymentRequest.ReturnLinkText);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.ReturnLinkText));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.ReturnLinkRedirect.ToString()))
             {
@@ -219,17 +219,17 @@ namespace PayWayConnector.App_Code
             if (!string.IsNullOrEmpty(createPaymentRequest.ReturnLinkUrlPrePayment))
             {
                 sb.Append("&return_link_url_pre_payment=");
-                sb.Append(createPaymentRequest.ReturnLinkUrlPrePayment);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.ReturnLinkUrlPrePayment));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.ReturnLinkTextPrePayment))
             {
                 sb.Append("&return_link_text_pre_payment=");
-                sb.Append(createPaymentRequest.ReturnLinkTextPrePayment);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.ReturnLinkTextPrePayment));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentAlert))
             {
                 sb.Append("&payment_alert=");
-                sb.Append(createPaymentRequest.Payment.PaymentAlert);
+                sb.Append(HttpUtility.UrlEncode(createPaymentRequest.Payment.PaymentAlert));
             }
 
             //Add all the items to pass detail lines for payment.
@@ -342,11 +342,11 @@ namespace PayWayConnector.App_Code
                 {
                     sb.Append(di.Key);
                     sb.Append("&");
-                    sb.Append(di.Key + "=" + di.Value);
+                    sb.Append(di.Key + "=" + HttpUtility.UrlEncode(di.Value));
                 }
                 else
                 {
-                    sb.Append(di.Value);
+                    sb.Append(HttpUtility.UrlEncode(di.Value));
                 }
                 indx++;
             }

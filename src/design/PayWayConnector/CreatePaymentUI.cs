@@ -508,7 +508,7 @@ using PayWayConnector.App_Code;
 				}
 
 				// Send the request to PayWay and get the payment url and single use token
-				url = Utility.MakePaymentRequest(payWayBaseUrl, billerCode, request, proxyHost, proxyPort, tailoredSolution, out token);
+				var paymentUrl = Utility.MakePaymentRequest(payWayBaseUrl, billerCode, request, proxyHost, proxyPort, tailoredSolution, out token);
 
 				// Add the request to the database
 				using (var conn = new SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;", "")))
@@ -537,6 +537,9 @@ using PayWayConnector.App_Code;
 
 					cmd.ExecuteNonQuery();
 				}
+
+				// Redirect to the payment only once the request is stored
+				url = paymentUrl;
 			}
 			catch (Exception ex)
 			{
