@@ -73,7 +73,7 @@ namespace PayWayConnector
                 }
                 if(string.IsNullOrEmpty(requestPaymentId)) throw new ApplicationException("No Request Payment Id supplied in CheckPayment Action, check Attibutes in Design.");
                
-                using (System.Data.SqlClient.SqlConnection conn = new System.Data.SqlClient.SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;",""))) 
+                using (SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;",""))) 
                 {
                     conn.Open();
                     SqlCommand command = new SqlCommand()

@@ -10,7 +10,7 @@ using Intelledox.QAWizard;
 using Intelledox.QAWizard.Design;
 using PayWayConnector.App_Code;
 
-		namespace PayWayConnector
+namespace PayWayConnector
 {
 	internal class CreatePaymentUI : ActionProvider
 	{

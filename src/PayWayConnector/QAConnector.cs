@@ -38,7 +38,7 @@ namespace PayWayConnector
 				this.PayWayBaseUrl = elementTypes[_settingsElement_PayWayBaseUrl].ElementValue;
 				this.PayWayPaymentUrl = elementTypes[_settingsElement_PayWayPaymentUrl].ElementValue;
 				if (!bool.TryParse(elementTypes[_settingsElement_TailoredSolution].ElementValue, out TailoredSolution))
-					throw new System.ApplicationException("Unable to parse Tailored Solution conector setting, value should be \"True\" or \"False\"");
+					throw new ApplicationException("Unable to parse Tailored Solution conector setting, value should be \"True\" or \"False\"");
 			}
 		}
 		private static string _licenseModuleKey = "9008";

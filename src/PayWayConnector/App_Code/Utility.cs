@@ -250,11 +250,11 @@ namespace PayWayConnector.App_Code
         public static string MakePaymentRequest(string payWayBaseUrl, string billerCode, string tokenRequest,
                                                 string proxyHost, string proxyPort, bool tailoredSolution, out string singleUseToken)
         {
-            System.Net.ServicePointManager.Expect100Continue = true;
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 |
-                                                              System.Net.SecurityProtocolType.Tls |
-                                                              System.Net.SecurityProtocolType.Tls11 |
-                                                              System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.Expect100Continue = true;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 |
+                                                   SecurityProtocolType.Tls |
+                                                   SecurityProtocolType.Tls11 |
+                                                   SecurityProtocolType.Tls12;
 
             var request = (HttpWebRequest)WebRequest.Create(payWayBaseUrl + "RequestToken");
 
