@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Intelledox.Action;
@@ -301,7 +302,7 @@ namespace PayWayConnector
 								decimal price;
 
 								if (!int.TryParse(lineItemValues[1], out quantity)
-								    || !decimal.TryParse(lineItemValues[2], out price))
+								    || !decimal.TryParse(lineItemValues[2], NumberStyles.Number, CultureInfo.InvariantCulture, out price))
 								{
 									throw new ApplicationException("Parameter malformed for Product Line Item (name, quantity, price). Check action properties in Design.");
 								}
@@ -310,7 +311,7 @@ namespace PayWayConnector
 								{
 									Description = lineItemValues[0].Trim(),
 									Quantity = int.Parse(lineItemValues[1].Trim()),
-									UnitCost = decimal.Parse(lineItemValues[2].Trim())
+									UnitCost = decimal.Parse(lineItemValues[2].Trim(), CultureInfo.InvariantCulture)
 								});
 							}
 						}

@@ -1,5 +1,7 @@
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PayWayConnector.Tests
@@ -25,6 +27,29 @@ namespace PayWayConnector.Tests
 			Assert.Equal("INV-1001", payWayRequest["payment_reference"]);
 			Assert.Equal("Smith & Sons", payWayRequest["Name"]);
 			Assert.Equal("Unit 5+6, 100% Main St", payWayRequest["Address"]);
+		}
+
+		[Fact]
+		public void AmountsReachPayWayWithAPointOnAServerWhoseCultureUsesACommaForDecimals()
+		{
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var createPayment = Host.Create("CreatePaymentUI");
+				var properties = Host.Properties(createPayment, Host.BusinessUnit(Host.MerchantSettings), LineItems, "Payment Amount=25,50", "GST Rate=12,5");
+
+				var payWayRequest = Host.PayWayRequest(Host.Render(createPayment.CustomUI(properties)));
+
+				Assert.Equal("2,10.00", payWayRequest["Widget"]);
+				Assert.Equal("1,5.50", payWayRequest["Gadget"]);
+				Assert.Equal("25.50", payWayRequest["payment_amount"]);
+				Assert.Equal("12.5", payWayRequest["gst_rate"]);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

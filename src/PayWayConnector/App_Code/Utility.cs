@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -145,7 +146,7 @@ namespace PayWayConnector.App_Code
                 createPaymentRequest.Payment.PaymentAmount != 0)
             {
                 sb.Append("&payment_amount=");
-                sb.Append(createPaymentRequest.Payment.PaymentAmount);
+                sb.Append(createPaymentRequest.Payment.PaymentAmount.ToString(CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.PaymentAmountText))
             {
@@ -178,7 +179,7 @@ namespace PayWayConnector.App_Code
                 createPaymentRequest.Payment.GSTRate != 0)
             {
                 sb.Append("&gst_rate=");
-                sb.Append(createPaymentRequest.Payment.GSTRate);
+                sb.Append(createPaymentRequest.Payment.GSTRate.ToString(CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(createPaymentRequest.Payment.GSTAdded.ToString()))
             {
@@ -241,7 +242,7 @@ namespace PayWayConnector.App_Code
                 sb.Append("&");
                 sb.Append(HttpUtility.UrlEncode(desc));
                 sb.Append("=");
-                sb.Append(HttpUtility.UrlEncode(qty + "," + cost));
+                sb.Append(HttpUtility.UrlEncode(qty + "," + cost.ToString(CultureInfo.InvariantCulture)));
             }
 
             return sb;
@@ -271,18 +272,18 @@ namespace PayWayConnector.App_Code
                 request.Proxy = new WebProxy(proxyUri);
             }
 
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(requestBuffer, 0, requestBuffer.Length);
-            requestStream.Close();
-            requestStream = null;
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(requestBuffer, 0, requestBuffer.Length);
+            }
 
-            WebResponse response = request.GetResponse();
-
-            Stream responseStream = response.GetResponseStream();
-
-            var sr = new StreamReader(responseStream, Encoding.UTF8);
-            var content = sr.ReadToEnd();
-            responseStream.Close();
+            string content;
+            using (WebResponse response = request.GetResponse())
+            using (Stream responseStream = response.GetResponseStream())
+            using (var sr = new StreamReader(responseStream, Encoding.UTF8))
+            {
+                content = sr.ReadToEnd();
+            }
 
             var parameters = content.Split('&');
 
